@@ -252,7 +252,7 @@ namespace QuickCast
             _templateBox = new TextBox
             {
                 Multiline = true, ScrollBars = ScrollBars.Vertical,
-                Location = new Point(16, 180), Size = new Size(328, 64),
+                Location = new Point(16, 192), Size = new Size(328, 64),
                 AccessibleName = "Command"
             };
 
