@@ -21,9 +21,10 @@ namespace QuickCast.Tests
 
         public RepeaterServer()
         {
-            Address = "127.0.0.1:" + FreePort();
+            var port = FreePort();
+            Address = "127.0.0.1:" + port;
             var arguments = "--conf-file=" + Path.Combine(AppContext.BaseDirectory, "repeaters.conf")
-                + " --port=" + Address.Split(':')[1] + " --listen-address=127.0.0.1 --bind-interfaces"
+                + " --port=" + port + " --listen-address=127.0.0.1 --bind-interfaces"
                 + " --no-resolv --no-hosts --pid-file=" + _pidFile
                 // Under _edge: an instance without SRV, and one repeater advertised twice.
                 + " --ptr-record=_edge._tcp.local,lost._edge._tcp.local"
