@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
@@ -35,11 +36,13 @@ namespace QuickCast.Tests
                 // Under _bare: a repeater whose host has no A record.
                 + " --ptr-record=_bare._tcp.local,bare._bare._tcp.local"
                 + " --srv-host=bare._bare._tcp.local,bare.local,5600";
-            // dnsmasq goes to the background once it listens, so its exit means it is ready.
-            using (var dnsmasq = Process.Start(new ProcessStartInfo("dnsmasq", arguments) { UseShellExecute = false }))
+            Process.Start(new ProcessStartInfo("dnsmasq", arguments) { UseShellExecute = false }).Dispose();
+            // dnsmasq writes its pid file once it listens and has gone to the background. Mono's
+            // WaitForExit can miss the exit of a short-lived child, so the file is watched instead.
+            for (var waited = 0; new FileInfo(_pidFile).Length == 0; waited += 100)
             {
-                dnsmasq.WaitForExit();
-                Assert.Equal(0, dnsmasq.ExitCode);
+                Assert.True(waited < 10000, "dnsmasq did not start.");
+                Thread.Sleep(100);
             }
             Environment.SetEnvironmentVariable("DNSAPI_SERVER", Address);
         }

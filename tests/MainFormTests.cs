@@ -34,19 +34,26 @@ namespace QuickCast.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
             SettingsFile = Path.Combine(data, "QuickCast", "settings.json");
 
-            var ready = new ManualResetEventSlim();
-            Control dispatcher = null;
+            var ready = new TaskCompletionSource<Control>();
             var thread = new Thread(() =>
             {
-                dispatcher = new Control();
-                dispatcher.CreateControl();
-                ready.Set();
+                try
+                {
+                    var dispatcher = new Control();
+                    dispatcher.CreateControl();
+                    ready.SetResult(dispatcher);
+                }
+                catch (Exception ex)
+                {
+                    ready.SetException(ex);
+                    return;
+                }
                 Application.Run();
             }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            ready.Wait();
-            Dispatcher = dispatcher;
+            Assert.True(ready.Task.Wait(TimeSpan.FromSeconds(30)), "The UI thread did not start.");
+            Dispatcher = ready.Task.Result;
         }
 
         public static void Run(Func<MainForm, Task> script)
@@ -164,7 +171,7 @@ namespace QuickCast.Tests
             {
                 var toggle = await Ui.StartSession(form);
                 var kill = new ProcessStartInfo(Ui.Find<TextBox>(form, "winvnc.exe").Text, "-kill") { UseShellExecute = false };
-                using (var process = Process.Start(kill)) process.WaitForExit();
+                Process.Start(kill).Dispose();
                 await Ui.Until(() => Ui.Status(form) == "Not running", "The status missed the exit.");
                 Assert.Equal("Start", toggle.Text);
             });
@@ -254,7 +261,7 @@ namespace QuickCast.Tests
                 var answer = new System.Windows.Forms.Timer { Interval = 100 };
                 answer.Tick += (_, __) =>
                 {
-                    var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form);
+                    var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
                     if (box == null) return;
                     answer.Stop();
                     box.DialogResult = DialogResult.Yes;
