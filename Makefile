@@ -9,8 +9,10 @@ export LD_LIBRARY_PATH := $(CURDIR)/stubs
 
 .PHONY: test run
 
+# -noreset keeps Xvfb from resetting when a client disconnects; without it about one run in
+# fifteen found no display here.
 test: $(STUBS)
-	xvfb-run -a dotnet test tests
+	xvfb-run -a -s "-screen 0 1280x1024x24 -noreset" dotnet test tests
 
 run: $(STUBS)
 	dotnet build src
