@@ -136,10 +136,12 @@ namespace QuickCast
         private string ShortName(string instance)
         {
             // Trimming the dot means both the initial "_vncrepeater._tcp.local." and the
-            // normalized form without it give the marker "._vncrepeater._tcp.local".
+            // normalized form without it give the marker "._vncrepeater._tcp.local", and that an
+            // instance name given fully qualified, with its trailing dot, still ends with it.
             var marker = "." + _serviceType.TrimEnd('.');
-            if (!instance.EndsWith(marker, StringComparison.OrdinalIgnoreCase)) return instance;
-            return instance.Substring(0, instance.Length - marker.Length);
+            var leaf = instance.TrimEnd('.');
+            if (!leaf.EndsWith(marker, StringComparison.OrdinalIgnoreCase)) return instance;
+            return leaf.Substring(0, leaf.Length - marker.Length);
         }
 
         private static string Normalize(string value)
